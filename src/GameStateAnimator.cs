@@ -1,0 +1,22 @@
+using UnityEngine;
+
+[RequireComponent(typeof(Animator))]
+public class GameStateAnimator : MonoBehaviour
+{
+	private GameState _gameState;
+	private int _gameStateParam;
+	private Animator _animator;
+
+	private void Awake()
+	{
+		_gameStateParam = Animator.StringToHash("GameState");
+		_animator = GetComponent<Animator>();
+	}
+	
+	private void Update()
+	{
+		// With no Game the animator is driven as in a cutscene.
+		var gameState = Game.current != null ? Game.current.GameState : GameState.Cutscene; 
+		_animator.SetInteger(_gameStateParam, (int)gameState);
+	}
+}
