@@ -110,8 +110,7 @@ public class App : MonoBehaviour
         LevelSelectButton.gameObject.SetActive(true);
 
         uiMenu.gameObject.SetActive(true);
-        if (!StoryManager.HasContinuePoint(StoryContinueType.Savepoint))
-            uiMenu.transform.Find("menu-buttons/button-continue").gameObject.SetActive(false);
+        uiMenu.transform.Find("menu-buttons/button-continue").gameObject.SetActive(StoryManager.HasContinuePoint(StoryContinueType.Savepoint));
         Player.current.SwitchSoundset("idle", true, true);
     }
 

@@ -15,7 +15,7 @@ public class GpsTurn : MonoBehaviour
         if (car.Side == Side.Left) car.driveSound = sfxTurnRight[Random.Range(0, sfxTurnRight.Length)];
         if (car.Side == Side.Right) car.driveSound = sfxTurnLeft[Random.Range(0, sfxTurnLeft.Length)];
 
-        Player.current.SwitchSoundset(this.PlayerSoundSet, changeTransition: false);
+        Player.current.SwitchSoundset(this.PlayerSoundSet, withTransition: false);
     }
 
     void AfterHit()
@@ -34,7 +34,7 @@ public class GpsTurn : MonoBehaviour
         // stops updating.
         if (_done && Game.current.GameState == GameState.Driving)
         {
-            Player.current.SwitchSoundsetToDefault(changeTransition: false);
+            Player.current.SwitchSoundsetToDefault(withTransition: false);
             enabled = false;
         }
     }

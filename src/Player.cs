@@ -245,13 +245,13 @@ public class Player : MonoBehaviour
         float transitionTime = 0f;
 
     	if(transSet != null && transSet.HasEngine) {
-			transitionTime = poolEngineTrans.ChannelTransition(transSet.Engine, sfxEngineLoop, endClip: engineClip);
+			transitionTime = poolEngineTrans.ChannelTransition(transSet.Engine, sfxEngineLoop, newBaseClip: engineClip);
 		} else {
 			AudioChannelPool.ChangeChannelClip(sfxEngineLoop, engineClip);
 		}
 
 		if(transSet != null && transSet.HasDriveAmbience) {
-			poolDriveAmbTrans.ChannelTransition(transSet.DriveAmbience, sfxDriveAmbLoop, endClip: driveAmbClip);
+			poolDriveAmbTrans.ChannelTransition(transSet.DriveAmbience, sfxDriveAmbLoop, newBaseClip: driveAmbClip);
 		} else {
 			AudioChannelPool.ChangeChannelClip(sfxDriveAmbLoop, driveAmbClip);
 		}
@@ -259,17 +259,17 @@ public class Player : MonoBehaviour
 		// Damage transitions are indexed by hit count; with too few entries or a None entry the
 		// clip is swapped directly.
 		if(transSet != null && transSet.HasDamage && transSet.Damage.Length > Game.current.Hits && transSet.Damage[Game.current.Hits].TransitionType != AudioTransitionType.None) {
-			poolDamageTrans.ChannelTransition(transSet.Damage[Game.current.Hits], sfxDamageLoop, endClip: damageClip);
+			poolDamageTrans.ChannelTransition(transSet.Damage[Game.current.Hits], sfxDamageLoop, newBaseClip: damageClip);
 		} else {
 			AudioChannelPool.ChangeChannelClip(sfxDamageLoop, damageClip);
 		}
 
 		if(transSet != null && transSet.HasSteeringWheel) {
-			poolSteeringWheel.ChannelTransition(transSet.SteeringWheel, poolSteeringWheel.LastChannelUsed, mixer: SteeringWheelMixerGroup);
+			poolSteeringWheel.ChannelTransition(transSet.SteeringWheel, poolSteeringWheel.LastChannelUsed, baseMixerGroup: SteeringWheelMixerGroup);
 		}
 
 		if(transSet != null && transSet.HasTires) {
-			poolTires.ChannelTransitionStereo(transSet.Tires, poolTires.LastChannelUsedStereo, mixerPair: TiresMixerGroup);
+			poolTires.ChannelTransitionStereo(transSet.Tires, poolTires.LastChannelUsedStereo, baseMixerGroup: TiresMixerGroup);
 		}
 
 		if(transSet != null && transSet.SpeedTransition != SpeedTransitionType.None) {

@@ -64,7 +64,7 @@ public class SeaZone : Zone
 	{
 		_sfxAmbLoop.Play ();
 		// On resume the sound set switches without the transition sounds.
-		Player.current.SwitchSoundset (PlayerSounds, medium: false);
+		Player.current.SwitchSoundset (PlayerSounds, withTransition: false);
 
 		MixerSnapshot.TransitionTo (0f);
 

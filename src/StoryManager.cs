@@ -691,5 +691,10 @@ public class StoryManager : MonoBehaviour
 		// Ending uses the same max-hit path, but with ending text and no crash.
 		Game.current.GameOverCrash = false;
 		Game.current.RegisterHit(null, Side.Center, Game.current.MaxHits);
+
+		if (App.current != null)
+		{
+			App.current.GameEnding();
+		}
 	}
 }

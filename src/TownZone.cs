@@ -56,7 +56,7 @@ public class TownZone : Zone
 
 		MixerSnapshot.TransitionTo (0f);
 
-		Player.current.SwitchSoundset (PlayerSounds, medium: false);
+		Player.current.SwitchSoundset (PlayerSounds, withTransition: false);
 		return 0f;
 	}
 

@@ -1,0 +1,6 @@
+public enum CarState
+{
+    Buffering,
+    Approaching,
+    Arrived
+}

@@ -1,0 +1,6 @@
+public enum SpeedTransitionType
+{
+	None,
+	Absolute,
+	Relative
+}

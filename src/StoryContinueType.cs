@@ -1,0 +1,8 @@
+public enum StoryContinueType
+{
+	None,
+	Checkpoint,
+	Savepoint,
+	LevelSelect,
+	Intro
+}
