@@ -83,8 +83,15 @@ namespace UnityEngine
             frameCount++;
             Time.Advance(FrameTime);
             Input.BeginFrame();
+            while (loads.Count > 0 && loads[0].allowSceneActivation)
+            {
+                var load = loads[0];
+                loads.RemoveAt(0);
+                LoadScene(load.sceneName);
+                load.isDone = true;
+            }
 
-            foreach (var c in Components<Component>().Where(c => c.awoken && !c.started).ToArray())
+            foreach (var c in Components<Component>().Where(c => c.awoken && !c.started && c.awokenFrame < frameCount).ToArray())
             {
                 if (!Runs(c)) continue;
                 c.started = true;
@@ -98,13 +105,6 @@ namespace UnityEngine
                 if (update != null && Runs(c)) Invoke(c, update);
             }
 
-            while (loads.Count > 0 && loads[0].allowSceneActivation)
-            {
-                var load = loads[0];
-                loads.RemoveAt(0);
-                LoadScene(load.sceneName);
-                load.isDone = true;
-            }
             foreach (var c in coroutines.ToArray())
             {
                 if (c.done) continue;
@@ -161,6 +161,7 @@ namespace UnityEngine
                 foreach (var c in t.gameObject.components.Where(c => !c.awoken).ToArray())
                 {
                     c.awoken = true;
+                    c.awokenFrame = frameCount;
                     var awake = FindMethod(c.GetType(), "Awake");
                     if (awake != null) Invoke(c, awake);
                 }

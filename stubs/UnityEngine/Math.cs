@@ -157,6 +157,8 @@ namespace UnityEngine
     {
         [SerializeField] Keyframe[] m_Keys;
 
+        public AnimationCurve() : this(new Keyframe[0]) { }
+
         public AnimationCurve(params Keyframe[] keys) { m_Keys = keys.OrderBy(k => k.time).ToArray(); }
 
         public Keyframe[] keys { get { return m_Keys; } set { m_Keys = value.OrderBy(k => k.time).ToArray(); } }

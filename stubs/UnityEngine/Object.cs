@@ -188,6 +188,7 @@ namespace UnityEngine
         internal override bool IsAlive { get { return !destroyed && gameObject.IsAlive; } }
 
         internal bool awoken;
+        internal int awokenFrame;
         internal bool started;
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }

@@ -1,0 +1,15 @@
+// The start: builds the app scene with its data in the folder of the executable, runs the commands
+// typed on standard input, one a line, and quits as Unity does at the end of input.
+using System;
+using UnityEngine;
+
+public static class Program
+{
+    public static void Main()
+    {
+        Scenes.Start(AppDomain.CurrentDomain.BaseDirectory);
+        string line;
+        while ((line = Console.ReadLine()) != null) Console.Write(Commands.Run(line));
+        EngineHost.Quit();
+    }
+}
