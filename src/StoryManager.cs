@@ -503,6 +503,12 @@ public class StoryManager : MonoBehaviour
 
 		car.OnAfterHit += c =>
 		{
+			// Hidden before the link, whose passage may show the hint for its own car.
+			if (App.current != null)
+			{
+				App.current.TutorialHide();
+			}
+			
 			if (Game.current.GameState.In(GameState.Crashing, GameState.Crashed))
 			{
 				// Player is causing a pile up.
@@ -512,21 +518,16 @@ public class StoryManager : MonoBehaviour
 			{
 				Story.DoLink("fail");
 			}
-			
-			if (App.current != null)
-			{
-				App.current.TutorialHide();
-			}
 		};
 		
 		car.OnAfterPass += c =>
 		{
-			Story.DoLink("succeed");
-
 			if (App.current != null)
 			{
 				App.current.TutorialHide();
 			}
+
+			Story.DoLink("succeed");
 		};
 	}
 	
