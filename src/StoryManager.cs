@@ -399,6 +399,12 @@ public class StoryManager : MonoBehaviour
 				_eventsPlayed.Add(ev);
 			}
 			
+			// The last events end before the skip prompt hides and a link or wave follows.
+			while (_eventsPlayed.Count > 0 && _eventsPlayed.Max(played => played.EndTime) > Time.time)
+			{
+				yield return null;
+			}
+			
 			// The skip prompt is shown once per passage and hidden here; after a skip, SkipDelay
 			// adds a short pause before moving on.
 			if (skipNotified)

@@ -76,7 +76,8 @@ public abstract class RealtimeTouchSource : TouchSource
                     var ev = fingerEvents[i];
                     if (!touch.phase.In(TouchPhase.Began, TouchPhase.Ended, TouchPhase.Canceled))
                     {
-                        touch.phase = ev.phase;
+                        // Last frame's stale seed leaves the phase Stationary.
+                        if (!ev.isStale) touch.phase = ev.phase;
                     }
                     else
                     {
@@ -87,7 +88,11 @@ public abstract class RealtimeTouchSource : TouchSource
 
                     // A cancel stops the walk, so position and deltas stay at what was collected
                     // before it.
-                    if (touch.phase == TouchPhase.Canceled) break;
+                    if (touch.phase == TouchPhase.Canceled)
+                    {
+                        fingerComplete = true;
+                        break;
+                    }
 
                     if (i == fingerEvents.Count - 1)
                     {

@@ -174,6 +174,7 @@ public class LibraryTests : EngineTest
         grandchild.transform.SetParent(child.transform);
         var inactive = new GameObject("inactive", typeof(Renderer));
         inactive.GetComponent<Renderer>().bounds = new Bounds(new Vector3(100f, 0f, 0f), Vector3.one * 2f);
+        inactive.transform.position = new Vector3(100f, 0f, 0f);
         inactive.transform.SetParent(root.transform);
         inactive.SetActive(false);
 
