@@ -392,7 +392,7 @@ public static class Scenes
         Wave(waves, "cars-1", 20f, 0f, plain);
         Wave(waves, "cars-3_icecream", 30f, 0f, Group("plain", 2f, PlainCars), Group("icecream", 1f, IcecreamCar), Group("bonus", 1f, BonusCar));
         Wave(waves, "town-tutorial", 25f, 0.5f, plain, Group("pedestrians", 1f, PedestrianCar));
-        Wave(waves, "sea-sinking", 60f, 0f, Group("seahorses", 2f, SeahorseCar), plain);
+        Wave(waves, "sea-sinking", 90f, 0f, Group("seahorses", 2f, SeahorseCar), plain);
         root.GetComponent<Animator>().runtimeAnimatorController = waves;
         game.Waves = new[] { "cars-1", "cars-3_icecream", "town-tutorial", "sea-sinking" };
 
@@ -404,9 +404,8 @@ public static class Scenes
         story.TownPedestrianPrefab = PedestrianCar;
         story.GpsPrefab = GpsCar;
         story.GpsClip = Stereo("gps-turn-right", 4.5f);
-        story.SeaSinkingAmbient = Source(story.gameObject, "sfxSeaSinking", Clip("sea-sinking", 60f));
+        story.SeaSinkingAmbient = Source(story.gameObject, "sfxSeaSinking", Clip("sea-sinking", 90f));
         story.SeaHorsesTotal = 3;
-        story.SeaSinkingTime = 40f;
 
         var zones = Obj("zones", null);
         var tunnel = Zone<TunnelZone>(zones, "tunnel");

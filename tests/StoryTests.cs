@@ -15,14 +15,15 @@ public class StoryTests : GameTest
 
     public StoryTests()
     {
-        UnityEngine.Random.InitState(int.Parse(Environment.GetEnvironmentVariable("STORY_SEED") ?? "1"));
+        // Car sides and groups are drawn at random; a seed keeps each run the same.
+        UnityEngine.Random.InitState(1);
     }
 
     /// <summary>More cue components may sit on the story object: this one adds two lines to tutorial-end.</summary>
     class ExtraLines : MonoBehaviour
     {
         [StoryCue("tutorial-end", "Enter")]
-        void Lines()
+        void AddLines()
         {
             var macros = new StoryMacros { Story = GetComponent<Story>() };
             macros.Dialog("icecream");
@@ -130,8 +131,9 @@ public class StoryTests : GameTest
         var start = Time.time - line.time;
 
         var seen = Watch(20, () => Passage == "cars-1");
-        AssertAt(start + 5f, seen["zone window"]);
-        AssertAt(seen["zone window"] + 3.3f + 1f, seen["line icecream"]);
+        AssertAt(start + Scenes.Dialogs["tutorial-end"], seen["zone window"]);
+        var windowUp = Game.current.Zones.OfType<WindowZone>().Single().sfxWindowUp.length;
+        AssertAt(seen["zone window"] + windowUp + 1f, seen["line icecream"]);
         AssertAt(seen["line icecream"] + 1f, seen["line gps"]);
         AssertAt(seen["line gps"] + Scenes.Dialogs["gps"], seen["passage cars-1"]);
         Assert.Empty(Errors);
