@@ -20,8 +20,6 @@ namespace UnityEngine
         /// <summary>Host-facing: the parameters set so far and their values.</summary>
         public IDictionary<string, object> parameters { get { return _parameters; } }
 
-        public string currentState { get { return _state == null ? null : _state.name; } }
-
         public static int StringToHash(string name)
         {
             int hash = name.GetHashCode();
@@ -33,7 +31,6 @@ namespace UnityEngine
         public bool GetBool(string name) { object value; return _parameters.TryGetValue(name, out value) && (bool)value; }
         public void SetInteger(string name, int value) { _parameters[name] = value; }
         public void SetInteger(int id, int value) { _parameters[_hashes[id]] = value; }
-        public int GetInteger(string name) { object value; return _parameters.TryGetValue(name, out value) ? (int)value : 0; }
         public void SetTrigger(string name) { _parameters[name] = "trigger"; }
 
         public void Play(string stateName, int layer, float normalizedTime)

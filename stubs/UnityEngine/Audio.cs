@@ -124,9 +124,7 @@ namespace UnityEngine.Audio
 
     public sealed class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; private set; }
-
-        public AudioMixerGroup(AudioMixer mixer, string name) { audioMixer = mixer; this.name = name; }
+        public AudioMixerGroup(AudioMixer mixer, string name) { this.name = name; }
     }
 
     public sealed class AudioMixerSnapshot : Object

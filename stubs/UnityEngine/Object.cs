@@ -206,7 +206,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-        public bool isActiveAndEnabled { get { return enabled && gameObject.activeInHierarchy; } }
     }
 
     public class YieldInstruction { }
@@ -251,11 +250,6 @@ namespace UnityEngine
         {
             if (routine != null) routine.done = true;
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var c in EngineHost.coroutines.Where(c => c.owner == (object)this)) c.done = true;
-        }
     }
 
     public class ScriptableObject : Object { }
@@ -286,9 +280,7 @@ namespace UnityEngine
             _parent.children.Add(this);
         }
 
-        public void SetParent(Transform parent) { SetParent(parent, true); }
-
-        public void SetParent(Transform parent, bool worldPositionStays)
+        public void SetParent(Transform parent)
         {
             if (_parent != null) _parent.children.Remove(this);
             _parent = parent;
