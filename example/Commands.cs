@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityStandardAssets.ImageEffects;
 
 public static class Commands
 {
@@ -30,10 +31,13 @@ public static class Commands
                 return Choose((int)number);
             case "touch":
                 if (!Number(arg, out number)) break;
-                EngineHost.TouchDown(0, new Vector2(number * Screen.width, Screen.height / 2f));
+                var position = new Vector2(number * Screen.width, Screen.height / 2f);
+                if (Input.touchSupported) EngineHost.TouchDown(0, position);
+                else EngineHost.MouseButton(true, position);
                 return string.Empty;
             case "lift":
-                EngineHost.TouchUp(0);
+                if (Input.touchSupported) EngineHost.TouchUp(0);
+                else EngineHost.MouseButton(false, Input.mousePosition);
                 return string.Empty;
             case "key":
                 if (arg != "space") break;
@@ -88,6 +92,16 @@ public static class Commands
             Parameters(s, "in-game", app.uiInGame);
             Parameters(s, "dashboard", app.uiDashboard);
             Parameters(s, "game-state", app.GetComponentInChildren<GameStateAnimator>().GetComponent<Animator>());
+            var controller = app.GetComponentInChildren<ControllerUI>();
+            Line(s, "lane: {0} gain={1:0.00}", string.Join(" ", controller.ElementContainer.GetComponentsInChildren<Image>()
+                .Select(i => i.color.a.ToString("0.00", Invariant))), controller.Gain);
+            var offset = app.GetComponentInChildren<HudUI>().LifeContainer.anchoredPosition - Scenes.LivesRest;
+            Line(s, "lives offset: {0:0.00} {1:0.00}", offset.x, offset.y);
+            var vignette = app.camDashboard.GetComponent<VignetteAndChromaticAberration>();
+            var twirl = app.camDashboard.GetComponent<Twirl>();
+            if (vignette.enabled || twirl.enabled)
+                Line(s, "effects: vignette={0:0.00} blur={1:0.00} chromatic={2:0.00} twirl={3:0.0} scale={4:0.00}", vignette.intensity,
+                    vignette.blur, vignette.chromaticAberration, twirl.angle, app.uiDashboard.transform.localScale.x);
             Line(s, "app: paused={0} vibrate={1}", app.IsPaused, app.VibrateEnabled);
             if (app.LevelSelectMenu.gameObject.activeInHierarchy)
                 Line(s, "level-select: {0}", string.Join(" ", app.LevelSelectMenu.options.Select((o, i) => i + "=" + o.text)));

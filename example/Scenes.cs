@@ -15,6 +15,7 @@ public static class Scenes
     public static readonly string[] LevelSelectPassages =
         { "intro", "tutorial1", "tutorial-end", "icecream", "town-tutorial", "sea-sinking-intro", "sea-sinking" };
     public static readonly string[] MixerParameters = { "DriveAmbVolume", "EngineVolume", "MusicVolume" };
+    public static readonly Vector2 LivesRest = new Vector2(0f, 200f);
     public static readonly Dictionary<string, float> Dialogs = new Dictionary<string, float>
     {
         { "intro-1", 7f }, { "intro-2", 5f }, { "tutorial1", 3f }, { "tutorial2", 3f }, { "tutorial3", 3f },
@@ -35,9 +36,10 @@ public static class Scenes
     static Dictionary<string, AudioMixerSnapshot> _snapshots;
     static Dictionary<string, AudioMixerGroup> _groups;
 
-    public static void Start(string folder)
+    public static void Start(string folder, bool touchSupported = true)
     {
         EngineHost.Reset(folder);
+        Input.touchSupported = touchSupported;
         Register();
         EngineHost.LoadScene("app");
     }
@@ -335,7 +337,7 @@ public static class Scenes
         hud.PointsValue = Label(hud.gameObject, "points", "0");
         hud.DistanceValue = Label(hud.gameObject, "distance", "0.000");
         var lives = UI("lives", hud.gameObject, typeof(Jitter));
-        Rect(lives, 0f, 200f, 300f, 100f);
+        Rect(lives, LivesRest.x, LivesRest.y, 300f, 100f);
         for (int i = 0; i < 3; i++) Rect(UI("life-" + (i + 1), lives, typeof(CanvasGroup)), i * 100f, 0f, 80f, 80f);
         hud.LifeContainer = (RectTransform)lives.transform;
         var jitter = lives.GetComponent<Jitter>();

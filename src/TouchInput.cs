@@ -29,8 +29,9 @@ public class TouchInput : MonoBehaviour
         instance = this;
         idleTime = 0f;
 
-        // Only the realtime touch source is registered; the mouse source is never added here.
+        // Touch where it is supported, else the mouse as a touch.
         if (Input.touchSupported) _sources.Add(new UnityTouchSource());
+        else _sources.Add(new UnityMouseSource());
     }
 
     void OnDestroy()

@@ -489,24 +489,22 @@ public class JobTests : GameTest
     }
 
     [Fact]
-    public void Job17_TouchInput_MergesItsSources_FlagsUiTouches_AndTestsColliders()
+    public void Job17_TouchInput_MergesItsSources_FlagsUiTouches_TestsColliders_AndTakesTheMouseWithoutTouch()
     {
         var fake = new FakeTouches();
         var sources = (List<TouchSource>)typeof(TouchInput).GetField("_sources", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TouchInput.instance);
-        sources.AddRange(new TouchSource[] { fake, new UnityMouseSource() });
-        var fingers = new[] { 0, 1, 7, UnityMouseSource.MOUSE_FINGER_ID };
+        sources.Add(fake);
+        var fingers = new[] { 0, 1, 7 };
         Func<TouchPhase[]> phases = () => fingers.Select(f => TouchInput.GetFinger(f).phase).ToArray();
         SetPointerOverUI(1, true);
         TouchDown(0, new Vector2(100, 100));
         TouchDown(1, new Vector2(900, 100));
         fake.Raise(7, TouchPhase.Began, 500, 960);
-        MouseButton(true, new Vector2(300, 400));
         Frame();
-        Assert.Equal(4, TouchInput.touchCount);
-        Assert.Equal(new[] { false, true, false, false }, fingers.Select(f => TouchInput.GetFinger(f).beganOnUI));
-        Assert.Equal(Enumerable.Repeat(TouchPhase.Began, 4).ToArray(), phases());
+        Assert.Equal(3, TouchInput.touchCount);
+        Assert.Equal(new[] { false, true, false }, fingers.Select(f => TouchInput.GetFinger(f).beganOnUI));
+        Assert.Equal(Enumerable.Repeat(TouchPhase.Began, 3).ToArray(), phases());
         Assert.Equal(new Vector2(500, 960), TouchInput.GetFinger(7).position);
-        Assert.Equal(new Vector2(300, 400), TouchInput.GetFinger(-1).position);
         Assert.True(TouchInput.GetFinger(3) == SingleTouch.Empty);
         var multi = MultiTouch.Empty;
         Assert.True(TouchInput.GetMultiTouch(ref multi));
@@ -515,13 +513,12 @@ public class JobTests : GameTest
         SetPointerOverUI(1, false);
         Frame();
         Assert.True(TouchInput.GetFinger(1).beganOnUI);
-        Assert.Equal(Enumerable.Repeat(TouchPhase.Stationary, 4).ToArray(), phases());
+        Assert.Equal(Enumerable.Repeat(TouchPhase.Stationary, 3).ToArray(), phases());
         TouchUp(0);
         TouchUp(1);
         fake.Raise(7, TouchPhase.Ended, 500, 960);
-        MouseButton(false, new Vector2(300, 400));
         Frame();
-        Assert.Equal(Enumerable.Repeat(TouchPhase.Ended, 4).ToArray(), phases());
+        Assert.Equal(Enumerable.Repeat(TouchPhase.Ended, 3).ToArray(), phases());
         Assert.Equal(0f, TouchInput.idleTime);
         Run("wait 0.5");
         Assert.Equal(0, TouchInput.touchCount);
@@ -531,6 +528,15 @@ public class JobTests : GameTest
         box.bounds = new Bounds(new Vector3(0, 0, 10), Vector3.one);
         Assert.True(new SingleTouch { position = new Vector2(540, 960) }.IsOver(box));
         Assert.False(new SingleTouch { position = new Vector2(100, 100) }.IsOver(box));
+        Assert.Empty(Errors);
+
+        Scenes.Start(Folder, touchSupported: false);
+        ListenForErrors();
+        StartAt("tutorial1");
+        Run("touch 0.9", "wait 0.3");
+        Assert.Equal(Side.Right, Player.current.SteerSide);
+        Run("lift", "wait 0.3");
+        Assert.Equal(Side.Center, Player.current.SteerSide);
         Assert.Empty(Errors);
     }
 }

@@ -49,6 +49,13 @@ namespace UnityEngine
             foreach (var behaviour in state.behaviours) behaviour.OnStateEnter(this, info, 0, new AnimatorControllerPlayable());
         }
 
+        /// <summary>As when its GameObject is deactivated: parameters and state back to their defaults.</summary>
+        internal void ResetToDefaults()
+        {
+            _parameters.Clear();
+            _state = null;
+        }
+
         internal void Advance(float deltaTime)
         {
             if (runtimeAnimatorController == null) return;

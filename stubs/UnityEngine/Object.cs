@@ -101,7 +101,11 @@ namespace UnityEngine
             if (value == _activeSelf) return;
             _activeSelf = value;
             if (value) EngineHost.Awaken(this);
-            else EngineHost.StopInactiveCoroutines();
+            else
+            {
+                foreach (var animator in GetComponentsInChildren<Animator>(true)) animator.ResetToDefaults();
+                EngineHost.StopInactiveCoroutines();
+            }
         }
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
