@@ -372,8 +372,6 @@ public static class Scenes
         var game = root.GetComponent<Game>();
         game.CarContainer = Obj("cars", root).transform;
         game.CarFrequency = 3f;
-        game.CarFreqModifier = 0f;
-        game.CarFreqGlobalModifier = 0f;
         game.CarBufferTime = 7f;
         game.CarApproachTime = new Vector2(2f, 5f);
         game.PauseCars = true;
@@ -391,10 +389,10 @@ public static class Scenes
         game.DefaultCarGroups = new[] { plain };
         var waves = new RuntimeAnimatorController();
         waves.AddState("default", 0f);
-        Wave(waves, "cars-1", 20f, 0f, plain);
-        Wave(waves, "cars-3_icecream", 30f, 0f, Group("plain", 2f, PlainCars), Group("icecream", 1f, IcecreamCar), Group("bonus", 1f, BonusCar));
-        Wave(waves, "town-tutorial", 25f, 0.5f, plain, Group("pedestrians", 1f, PedestrianCar));
-        Wave(waves, "sea-sinking", 90f, 0f, Group("seahorses", 2f, SeahorseCar), plain);
+        Wave(waves, "cars-1", 20f, 1f, plain);
+        Wave(waves, "cars-3_icecream", 30f, 1f, Group("plain", 2f, PlainCars), Group("icecream", 1f, IcecreamCar), Group("bonus", 1f, BonusCar));
+        Wave(waves, "town-tutorial", 25f, 1.2f, plain, Group("pedestrians", 1f, PedestrianCar));
+        Wave(waves, "sea-sinking", 90f, 1f, Group("seahorses", 2f, SeahorseCar), plain);
         root.GetComponent<Animator>().runtimeAnimatorController = waves;
         game.Waves = new[] { "cars-1", "cars-3_icecream", "town-tutorial", "sea-sinking" };
 

@@ -316,13 +316,13 @@ public class Car : MonoBehaviour
     }
 
     /// <summary>
-    /// The pooled channel is taken lazily the first time the elapsed time passes a random threshold
-    /// in [Time.x, Time.y]. The threshold is drawn again each frame, so the start time is only
-    /// loosely bounded.
+    /// The pooled channel is taken lazily the first time the time since the approach began passes a
+    /// random threshold in [Time.x, Time.y]. The threshold is drawn again each frame, so the start
+    /// time is only loosely bounded.
     /// </summary>
     public bool EffectChannelActive(CarSoundEffect effect)
     {
-        if (effect.Channel == null && Time.time - ApproachStartTime >= UnityEngine.Random.Range(effect.Time.x,
+        if (effect.Channel == null && State != CarState.Buffering && Time.time - ApproachStartTime >= UnityEngine.Random.Range(effect.Time.x,
                 effect.Time.y))
         {
             effect.Channel = Game.current.CarSfxPool.AcquireChannelStereo(
@@ -344,7 +344,8 @@ public class Car : MonoBehaviour
             hitChannel.Play();
         }
 
-        App.current.Vibrate(VibrateDelay);
+        if (App.current != null)
+            App.current.Vibrate(VibrateDelay);
     }
 
     void OnDestroy()

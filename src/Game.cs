@@ -127,14 +127,14 @@ public class Game : MonoBehaviour
 
     void Update()
     {
-        if (App.current.IsPaused)
+        if (App.current != null && App.current.IsPaused)
             return;
 
         // Crashed only waits for restart input. Crashing runs its cleanup once, then moves on to
         // Crashed.
         if (GameState == GameState.Crashed)
         {
-            if (Input.GetKeyDown(KeyCode.Space))
+            if (App.current != null && Input.GetKeyDown(KeyCode.Space))
                 App.current.GameStart(StoryContinueType.Checkpoint);
             return;
         }
@@ -146,7 +146,8 @@ public class Game : MonoBehaviour
             if (CurrentZone != null)
                 CurrentZone.Crash();
 
-            App.current.Vibrate(CrashVibrateDelay);
+            if (App.current != null)
+                App.current.Vibrate(CrashVibrateDelay);
             GameState = GameState.Crashed;
 
             if (App.current != null)
@@ -209,13 +210,13 @@ public class Game : MonoBehaviour
     {
         while (true)
         {
-            while (PauseCars || IsHitPaused || WaveIsStarting || App.current.IsPaused)
+            while (PauseCars || IsHitPaused || WaveIsStarting || (App.current != null && App.current.IsPaused))
                 yield return null;
 
             var car = GenerateCar();
 
-            // The three terms are added, not multiplied, and the delay is clamped at zero.
-            var frequency = Mathf.Max(CarFrequency + CarFreqModifier + CarFreqGlobalModifier, 0f);
+            // The modifiers scale the base delay, which is clamped at zero.
+            var frequency = Mathf.Max(CarFrequency * CarFreqModifier * CarFreqGlobalModifier, 0f);
 
             if (car != null)
                 yield return new WaitForSeconds(frequency);

@@ -30,6 +30,10 @@ public class MusicZone : Zone
 
     public override float Enter()
     {
+		// A previous track's end would reset the mixer in the middle of this one.
+		if(_enterTimeline != null)
+			_enterTimeline.Stop();
+
         Game.current.DefaultMixerSnapshot.TransitionTo(0f);
 
         MixerSnapshot.TransitionTo(MixerSnapshotTransitionIn);

@@ -294,7 +294,7 @@ public class Player : MonoBehaviour
     void Update()
     {
 		// Nothing moves or sounds while there is no enabled game or the app is paused.
-		if(Game.current == null || !Game.current.enabled || App.current.IsPaused)
+		if(Game.current == null || !Game.current.enabled || (App.current != null && App.current.IsPaused))
 			return;
 		
 		if(Game.current.GameState == GameState.Hit) {
@@ -422,8 +422,8 @@ public class Player : MonoBehaviour
                 if(_lastTouch != SingleTouch.Empty)
                 {
                     var last = TouchInput.GetFinger(_lastTouch.fingerId);
-                    if(last != SingleTouch.Empty || 
-                        !last.phase.In(TouchPhase.Began, TouchPhase.Moved, TouchPhase.Stationary))
+                    if(last != SingleTouch.Empty && 
+                        last.phase.In(TouchPhase.Began, TouchPhase.Moved, TouchPhase.Stationary))
                         loseFinger = last;
                 }
 

@@ -33,8 +33,8 @@ public class RainZone : Zone
 		_audioIn = transform.Find ("sfxRainIn").GetComponent<AudioSource> ();
 		_audioOut = transform.Find ("sfxRainOut").GetComponent<AudioSource> ();
 		_audioOut.clip = sfxRainOut;
-		// The inspector volume is kept so each Enter restarts at full level and the exit crossfade
-		// targets the same level, after an earlier fade drove it to zero.
+		// The inspector volume is kept so each Enter or Continue restarts at full level and the exit
+		// crossfade targets the same level, after an earlier fade drove it to zero.
 		_volumeIn = _audioIn.volume;
 	}
 
@@ -43,6 +43,11 @@ public class RainZone : Zone
 		// Go to default snapshot before attaching the zone specific mixer
 		Game.current.DefaultMixerSnapshot.TransitionTo (0f);
 		MixerSnapshot.TransitionTo (MixerSnapshotTransitionIn);
+
+		// A running exit crossfade would fade the new intro out.
+		if (_exitTimeline != null) {
+			_exitTimeline.Stop ();
+		}
 
 		_enterTimeline = this.Timeline (TimelineMode.Update).Do (s => {
 			_audioIn.volume = _volumeIn;
@@ -68,6 +73,7 @@ public class RainZone : Zone
 	{
 		MixerSnapshot.TransitionTo (0f);
 
+		_audioIn.volume = _volumeIn;
 		_audioIn.clip = sfxRainLoop;
 		_audioIn.time = 0f;
 		_audioIn.loop = true;

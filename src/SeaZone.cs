@@ -92,12 +92,15 @@ public class SeaZone : Zone
 		_sfxAmbIn.Stop ();
 		_sfxAmbOut.Stop ();
 
-		// With a positive fade time the loop ramps to silence instead of cutting off; this fade is
-		// not stored, so a later Crash cannot stop it.
+		// With a positive fade time the loop ramps to silence instead of cutting off, then stops at
+		// its former level; this fade is not stored, so a later Crash cannot stop it.
 		if (AmbientLoopFadeOut > 0f) {
 			var loopvol = _sfxAmbLoop.volume;
 			this.Timeline (TimelineMode.Update).Tween (AmbientLoopFadeOut, (s) => {
 				_sfxAmbLoop.volume = Mathf.Lerp (loopvol, 0f, s.Time);
+			}).Wait ().Do (s => {
+				_sfxAmbLoop.Stop ();
+				_sfxAmbLoop.volume = loopvol;
 			}).Play ();
 		} else {
 			_sfxAmbLoop.Stop ();

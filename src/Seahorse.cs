@@ -20,7 +20,8 @@ public class Seahorse : MonoBehaviour
             return;
         }
 
-        App.current.Vibrate(_car.VibrateDelay);
+        if (App.current != null)
+            App.current.Vibrate(_car.VibrateDelay);
         // Clears every car except this one.
         Game.current.DestroyAllCars(_car);
     }

@@ -295,11 +295,13 @@ public class StoryManager : MonoBehaviour
 			}
 		}
 
-		// Entering a new passage cancels the previous sequence; events it had already played keep
-		// their EndTimes in _eventsPlayed until the new sequence clears them.
+		// Entering a new passage cancels the previous sequence and drops the events it had not
+		// reached; events it had already played keep their EndTimes in _eventsPlayed until the new
+		// sequence clears them.
 		if (_eventSequence != null)
 		{
 			StopCoroutine(_eventSequence);
+			StoryEvents.Clear();
 		}
 
 		bool allowDialogSkip = true;

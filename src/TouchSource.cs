@@ -86,24 +86,22 @@ public abstract class RealtimeTouchSource : TouchSource
                         fingerComplete = true;
                     }
 
-                    // A cancel stops the walk, so position and deltas stay at what was collected
-                    // before it.
-                    if (touch.phase == TouchPhase.Canceled)
-                    {
-                        fingerComplete = true;
-                        break;
-                    }
-
                     if (i == fingerEvents.Count - 1)
                     {
                         touch.position = new Vector2(ev.x, ev.y);
                         touch.time = ev.time;
                     }
 
-                    // Each older event adds half its offset from the newest position; for example,
-                    // positions 10, 20 and newest 30 give (20 + 10) / 2 = 15.
-                    touch.deltaPosition += (touch.position - new Vector2(ev.x, ev.y)) / 2f;
+                    // A cancel stops the walk, so the deltas stay at what was collected before it.
+                    if (touch.phase == TouchPhase.Canceled) break;
+
+                    // The delta runs from the oldest event's position to the newest; for example,
+                    // positions 10, 20 and newest 30 give 20.
+                    touch.deltaPosition = touch.position - new Vector2(ev.x, ev.y);
                 }
+
+                // An ended or canceled finger is dropped even when it had no other event queued.
+                if (touch.phase.In(TouchPhase.Ended, TouchPhase.Canceled)) fingerComplete = true;
 
                 if (touch.deltaPosition == Vector2.zero && touch.phase == TouchPhase.Moved)
                 {

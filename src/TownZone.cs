@@ -23,6 +23,7 @@ public class TownZone : Zone
 	public float MixerSnapshotTransitionOut;
 
 	AudioSource _sfxAmbient;
+	float _volumeIn;
 
 	Timeline _enterTimeline;
 	Timeline _exitTimeline;
@@ -30,6 +31,8 @@ public class TownZone : Zone
 	void Awake ()
 	{
 		_sfxAmbient = transform.Find ("sfxAmbient").GetComponent<AudioSource> ();
+		// Kept so Enter and Continue undo the fade-out done by Exit.
+		_volumeIn = _sfxAmbient.volume;
 	}
 
 	public override float Enter ()
@@ -37,6 +40,12 @@ public class TownZone : Zone
 		// Go to default snapshot before attaching the zone specific mixer
 		Game.current.DefaultMixerSnapshot.TransitionTo (0f);
 
+		// A pending exit would otherwise fade and stop the ambience and restore the defaults.
+		if (_exitTimeline != null) {
+			_exitTimeline.Stop ();
+		}
+
+		_sfxAmbient.volume = _volumeIn;
 		_sfxAmbient.time = 0f;
 		_sfxAmbient.Play ();
 
@@ -51,6 +60,7 @@ public class TownZone : Zone
 
 	public override float Continue ()
 	{
+		_sfxAmbient.volume = _volumeIn;
 		_sfxAmbient.time = 0f;
 		_sfxAmbient.Play ();
 

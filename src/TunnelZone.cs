@@ -84,8 +84,7 @@ public class TunnelZone : Zone
 			});
 		}).Nest (tim => tim.Hold (AmbienceOutDelay).Do (s => _audioAmb.Stop ())).Play ();
 
-		// This returns the entry clip's length, not the exit clip's.
-		return sfxTunnelIn.length;
+		return sfxTunnelOut.length;
 	}
 
 	public override void Crash ()

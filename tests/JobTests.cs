@@ -164,7 +164,7 @@ public class JobTests : GameTest
         StartAt("town-tutorial");
         var game = Game.current;
         Until(() => Cars().Any(), 10);
-        Assert.Equal(0.5f, game.CarFreqModifier);
+        Assert.Equal(1.2f, game.CarFreqModifier);
         Assert.Equal(new[] { "plain", "pedestrians" }, game.CarGroups.Select(g => g.Name));
         var car = Cars().Single();
         var spawned = new List<Car> { car };
@@ -194,8 +194,20 @@ public class JobTests : GameTest
         var wave = spawned.Where(c => c.Prefab != Scenes.GpsCar).ToArray();
         Assert.All(wave, c => Assert.Contains(c.Prefab, Scenes.PlainCars.Concat(new[] { Scenes.PedestrianCar })));
         Assert.All(wave.Skip(1), c => Assert.InRange(Arrival(c) - born[c], game.CarBufferTime - 0.01f, game.CarBufferTime + 0.1f));
+        // spawned every 3 s scaled by the wave's 1.2
+        Assert.All(wave.Skip(2), c => Assert.InRange(born[c] - born[wave[Array.IndexOf(wave, c) - 1]], 3.59f, 3.7f));
         Assert.Equal(0, game.Hits);
         Assert.Equal(wave.Length, game.Points);
+        Assert.Empty(Errors);
+
+        // a game scene run without the app object still drives, spawns its cars and takes hits
+        Run("lift", "press quit", "wait 0.5");
+        Level("town-tutorial");
+        App.current.uiDashboard.gameObject.SetActive(false); // the app's own UI
+        typeof(App).GetProperty("current").SetValue(null, null);
+        var distance = Game.current.Distance;
+        Until(() => Game.current.Hits == 1, 20);
+        Assert.True(Game.current.Distance > distance);
         Assert.Empty(Errors);
     }
 
@@ -315,6 +327,10 @@ public class JobTests : GameTest
         Assert.Equal(3f, game.ZoneExit());
         Assert.True(Source("zones/rain/sfxRainOut").isPlaying);
         Assert.Equal("default", Snapshot);
+        Run("wait 0.6"); // the crossfade silenced the loop's source
+        game.ZoneContinue("rain");
+        Assert.Equal(1f, rain.volume);
+        game.ZoneExit();
 
         Assert.Equal(3f, game.ZoneEnter("music"));
         Assert.Equal("music", Snapshot);
@@ -322,13 +338,23 @@ public class JobTests : GameTest
         Assert.Equal(0.5f, game.ZoneExit());
         Assert.True(Source("zones/music/sfxMusicEnd").isPlaying);
 
+        game.ZoneEnter("town");
+        game.ZoneExit();
+        Run("wait 1.5"); // back in while the exit still fades
+        game.ZoneEnter("town");
+        Run("wait 3.5");
+        var town = Source("zones/town/sfxAmbient");
+        Assert.Equal(new object[] { true, 1f, "town" }, new object[] { town.isPlaying, town.volume, Snapshot });
+        game.ZoneExit();
+
         Assert.Equal(0f, game.ZoneContinue("sea"));
         Assert.Equal("sea", Snapshot);
         Assert.Equal("sea", Player.current.CurrentSoundSet.Name);
         var sea = Source("zones/sea/sfxAmbLoop");
         Assert.True(sea.isPlaying);
+        game.Zones.OfType<SeaZone>().Single().AmbientLoopFadeOut = 0.5f;
         game.RegisterHit(null, Side.Center, game.MaxHits); // as the sea-sunk cue does
-        Run("wait 0.2");
+        Run("wait 0.7");
         Assert.Equal(GameState.Crashed, game.GameState);
         Assert.False(sea.isPlaying);
         Assert.Empty(Errors);

@@ -119,6 +119,12 @@ public class RuleTests : GameTest
         Assert.Contains(string.Format("@ {0:0.0}", start + 5f), truck.name);
         Run("wait 0.2");
         Assert.True(Playing(sedan, "sfxDrive"));
+
+        // Effects are timed from the approach: none in the truck's 2 s of buffer.
+        game.CarBufferTime = 7f;
+        var buffered = game.GenerateCar(Truck, Side.Left);
+        Run("wait 1.9");
+        Assert.Null(buffered.Effects[0].Channel);
         Assert.Empty(Errors);
     }
 
@@ -358,7 +364,7 @@ public class RuleTests : GameTest
         var touches = source.Next();
         Assert.Equal(TouchPhase.Began, touches[1].phase);
         Assert.Equal(new Vector2(30f, 0f), touches[1].position);
-        Assert.Equal(new Vector2(15f, 0f), touches[1].deltaPosition); // (30 - 20) / 2 + (30 - 10) / 2
+        Assert.Equal(new Vector2(20f, 0f), touches[1].deltaPosition); // 30 - 10
         Assert.Equal(TouchPhase.Ended, touches[2].phase);
 
         // Next frame: the ended finger is gone; a Moved event that doesn't move and no event at
@@ -380,7 +386,9 @@ public class RuleTests : GameTest
         source.Next();
         source.Raise(1, TouchPhase.Moved, 20);
         source.Raise(1, TouchPhase.Canceled, 20);
-        Assert.Equal(TouchPhase.Canceled, source.Next()[1].phase);
+        source.Raise(2, TouchPhase.Ended, 40); // its only event
+        var touches = source.Next();
+        Assert.Equal(new[] { TouchPhase.Canceled, TouchPhase.Ended }, new[] { touches[1].phase, touches[2].phase });
         Assert.Empty(source.Next());
     }
 
@@ -411,6 +419,13 @@ public class RuleTests : GameTest
         Run("lift", "wait 0.2");
         Assert.Equal(Side.Center, player.SteerSide);
         Assert.Equal(4, wheel.childCount);
+
+        // Lifting the steering finger hands over at once to one held at the other edge.
+        EngineHost.TouchDown(1, new Vector2(100f, 960f));
+        Run("wait 0.2", "touch 0.9", "wait 0.2", "lift");
+        EngineHost.Frame(); // the lift is read
+        EngineHost.Frame(); // and reaches the player
+        Assert.Equal(Side.Left, player.SteerSide);
         Assert.Empty(Errors);
     }
 

@@ -140,6 +140,15 @@ public class StoryTests : GameTest
     }
 
     [Fact]
+    public void Link_DropsTheEventsThatTheOldPassageHadNotReached()
+    {
+        StartAt("tutorial-end"); // its line plays; the window and the wait are queued
+        Game.current.StoryManager.Story.DoLink("continue");
+        Assert.Equal(new[] { typeof(ZoneExitEvent), typeof(ZoneEnterEvent) }, Game.current.StoryManager.StoryEvents.Select(e => e.GetType()));
+        Assert.Empty(Errors);
+    }
+
+    [Fact]
     public void Skip_DropsTheRestOfTheIntro_AndFollowsTheSkipLink()
     {
         NewGame();
