@@ -100,10 +100,10 @@ public class AudioSourceStereo
     GetPan(a, this.isLeftHanded, out aL, out aR);
     GetPan(b, this.isLeftHanded, out bL, out bR);
 
-    float def = Mathf.Lerp(aL, bL, ratio);
-    float defR = Mathf.Lerp(aR, bR, ratio);
-    L.panStereo = def;
-    R.panStereo = defR;
+    float left = Mathf.Lerp(aL, bL, ratio);
+    float right = Mathf.Lerp(aR, bR, ratio);
+    L.panStereo = left;
+    R.panStereo = right;
   }
 
   /// <summary>
@@ -426,13 +426,13 @@ public class AudioChannelPool : MonoBehaviour
     if (_clipTimeline != null)
       _clipTimeline.Stop();
 
-    int curveIndex = Random.Range(0, trans.TransitionClips.Length);
+    int clipIndex = Random.Range(0, trans.TransitionClips.Length);
 
-    float duration = trans.TransitionClips[curveIndex].length;
+    float duration = trans.TransitionClips[clipIndex].length;
 
     Timeline transitionTimeline = null;
 
-    AudioSource transChannel = this.AcquireChannel(trans.TransitionClips[curveIndex], baseMixerGroup); 
+    AudioSource transChannel = this.AcquireChannel(trans.TransitionClips[clipIndex], baseMixerGroup); 
     transChannel.volume = trans.TransitionVolume;
 
     if (baseChannel != null)
@@ -519,12 +519,12 @@ public class AudioChannelPool : MonoBehaviour
     if (_clipTimeline != null)
       _clipTimeline.Stop();
 
-    int curveIndex = Random.Range(0, trans.TransitionClipsStereo.Length);
+    int clipIndex = Random.Range(0, trans.TransitionClipsStereo.Length);
 
-    float duration = trans.TransitionClipsStereo[curveIndex].length;
+    float duration = trans.TransitionClipsStereo[clipIndex].length;
     Timeline transitionTimeline = null;
 
-    AudioSourceStereo transChannel = this.AcquireChannelStereo(trans.TransitionClipsStereo[curveIndex], baseMixerGroup); 
+    AudioSourceStereo transChannel = this.AcquireChannelStereo(trans.TransitionClipsStereo[clipIndex], baseMixerGroup); 
     transChannel.volume = trans.TransitionVolume;
 
     if (baseChannel != null)

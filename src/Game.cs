@@ -82,7 +82,7 @@ public class Game : MonoBehaviour
     public const string WaveSkipSwitch = "WaveSkipSwitch";
     private Animator _wavesController;
     private GameState _gameState;
-    private int _pointsLifeMilstone;
+    private int _pointsLifeMilestone;
 
     void Awake()
     {
@@ -117,7 +117,7 @@ public class Game : MonoBehaviour
         GameOverCrash = true;
         GameOverTextTemplate = TextTemplateCrash;
 
-        _pointsLifeMilstone = PointsPerLife;
+        _pointsLifeMilestone = PointsPerLife;
 
         _wavesController.enabled = true;
         StoryManager.BeginStory();
@@ -193,7 +193,7 @@ public class Game : MonoBehaviour
 
             // Reaching a milestone removes one hit; with no hits, the milestone still advances and
             // no life is banked.
-            if (current.Hits > 0 && Points >= _pointsLifeMilstone)
+            if (current.Hits > 0 && Points >= _pointsLifeMilestone)
             {
                 LifeSfxChannel.PlayOneShot(LifeSfxChannel.clip);
 
@@ -202,7 +202,7 @@ public class Game : MonoBehaviour
 
             // Next multiple of PointsPerLife above Points. Example: 20 per life and 43 points
             // gives 60.
-            _pointsLifeMilstone = (Mathf.FloorToInt(Points / (float)PointsPerLife) + 1) * PointsPerLife;
+            _pointsLifeMilestone = (Mathf.FloorToInt(Points / (float)PointsPerLife) + 1) * PointsPerLife;
         }
     }
 

@@ -399,7 +399,7 @@ public class Player : MonoBehaviour
         SingleTouch finger = SingleTouch.Empty;
         if(TouchInput.touchCount > 0)
         {
-            SingleTouch loseFinger = SingleTouch.Empty;
+            SingleTouch fallbackFinger = SingleTouch.Empty;
             for(int i = 0; i < TouchInput.touchCount; ++i)
             {
                 var f = TouchInput.GetSingleTouch(i);
@@ -413,8 +413,8 @@ public class Player : MonoBehaviour
                     finger = f;
                     break;
                 }
-                else if(loseFinger == SingleTouch.Empty && f.phase.In(TouchPhase.Began, TouchPhase.Moved, TouchPhase.Stationary))
-                    loseFinger = f;
+                else if(fallbackFinger == SingleTouch.Empty && f.phase.In(TouchPhase.Began, TouchPhase.Moved, TouchPhase.Stationary))
+                    fallbackFinger = f;
             }
 
             if(finger == SingleTouch.Empty)
@@ -424,10 +424,10 @@ public class Player : MonoBehaviour
                     var last = TouchInput.GetFinger(_lastTouch.fingerId);
                     if(last != SingleTouch.Empty && 
                         last.phase.In(TouchPhase.Began, TouchPhase.Moved, TouchPhase.Stationary))
-                        loseFinger = last;
+                        fallbackFinger = last;
                 }
 
-                finger = loseFinger;
+                finger = fallbackFinger;
             }
             _lastTouch = finger;
         }
