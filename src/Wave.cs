@@ -34,7 +34,7 @@ public class Wave : StateMachineBehaviour
         base.OnStateExit(animator, stateInfo, layerIndex);
         
         // Setting WaveSkipSwitch lets a state exit without counting as a finished wave.
-        if(!animator.GetBool("WaveSkipSwitch"))
+        if(!animator.GetBool(Game.WaveSkipSwitch))
             Game.current.WaveHasEnded(true);
     }
 }
