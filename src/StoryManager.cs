@@ -368,7 +368,7 @@ public class StoryManager : MonoBehaviour
 				{
 					// The wait ends early for a dialog event if a skip arrives, so a skip takes
 					// effect without waiting for the current line to end.
-					while (_eventsPlayed.Count > 0 && _eventsPlayed.Max(original => original.EndTime) + ev.Delay > Time.time && !(ev is DialogEvent && _skipDialog))
+					while (_eventsPlayed.Count > 0 && _eventsPlayed.Max(played => played.EndTime) + ev.Delay > Time.time && !(ev is DialogEvent && _skipDialog))
 					{
 						yield return null;
 					}
@@ -492,11 +492,9 @@ public class StoryManager : MonoBehaviour
 	[StoryCue("tutorial3", "Enter")]
 	private void TutorialCar()
 	{
-		var tutorialSides = typeof(Side);
-		
 		// Needs a "tutorial-car:" tag with a Side name, compared case-insensitively; First throws
 		// if the tag is missing.
-		var tutorialCarSide = (Side)Enum.Parse(tutorialSides, Story.Tags.Where(tag => tag.StartsWith("tutorial-car:"))
+		var tutorialCarSide = (Side)Enum.Parse(typeof(Side), Story.Tags.Where(tag => tag.StartsWith("tutorial-car:"))
 			.Select(s => s.Substring("tutorial-car:".Length).Trim()).First(), true);
 		
 		// Fixed 5 s approach gives every tutorial car the same timing.
